@@ -126,8 +126,9 @@ namespace NetSerialWrapper
                     // after Open never finds it null.
                     receiveNowEvent = new AutoResetEvent(false);
                     serialPort.Open();
-                    // Subscribed on every successful Connect; a Close followed by Connect adds the
-                    // handler again, so each arrival sets the event more than once.
+                    // SerialPort keeps its handlers across Close, so the handler is taken off
+                    // before it is added, leaving one subscription however often Connect runs.
+                    serialPort.DataReceived -= SerialPort_DataReceived;
                     serialPort.DataReceived += SerialPort_DataReceived;
                     return true;
                 }

@@ -112,6 +112,18 @@ namespace NetSerialWrapper.Tests
             com.Close();
         }
 
+        [Fact]
+        public void ReadCommandWaitsForTheChunksAskedAfterCloseAndConnect()
+        {
+            using var pty = new PtyPair();
+            ComConnection com = new ComConnection.Builder(pty.Port, 9600).Build();
+            com.Connect();
+            com.Close();
+            com.Connect();
+            AssertReadCommandWaitsForTwoChunks(com, pty);
+            com.Close();
+        }
+
         private static void AssertReadCommandWaitsForTwoChunks(ComConnection com, PtyPair pty)
         {
             com.ExecuteCommand("info\r\n");

@@ -144,5 +144,23 @@ namespace NetSerialWrapper.Tests
             Assert.True(com.Close());
             Assert.False(com.Close());
         }
+
+        [Fact]
+        public void GetDeviceNameLooksUpThePortsName()
+        {
+            string ports = Path.GetTempFileName();
+            File.WriteAllLines(ports, new[] { "COM3=Other device", "COM9=Robot controller (COM9)" });
+            Environment.SetEnvironmentVariable("WIN32_SERIALPORT", ports);
+            try
+            {
+                Assert.Equal("Robot controller (COM9)", new ComConnection.Builder("COM9", 9600).Build().GetDeviceName());
+                Assert.Equal("Device info of COM7 not found", new ComConnection.Builder("COM7", 9600).Build().GetDeviceName());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("WIN32_SERIALPORT", null);
+                File.Delete(ports);
+            }
+        }
     }
 }

@@ -1,0 +1,62 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+namespace System.Management
+{
+    /// <summary>
+    /// Stand-in for Windows Management Instrumentation, which only exists on Windows. It answers
+    /// "Select * from Win32_SerialPort" from the plain text file that the environment variable
+    /// WIN32_SERIALPORT names, one port a line as DeviceID=Name; unset, there are no ports.
+    /// </summary>
+    public class ManagementObjectSearcher
+    {
+        private String query;
+
+        public ManagementObjectSearcher(String query)
+        {
+            this.query = query;
+        }
+
+        public List<ManagementObject> Get()
+        {
+            if (!String.Equals(query, "Select * from Win32_SerialPort", StringComparison.OrdinalIgnoreCase))
+            {
+                throw new NotSupportedException("Only Select * from Win32_SerialPort is answered: " + query);
+            }
+            var ports = new List<ManagementObject>();
+            String file = Environment.GetEnvironmentVariable("WIN32_SERIALPORT");
+            if (file != null)
+            {
+                foreach (String line in File.ReadAllLines(file))
+                {
+                    int split = line.IndexOf('=');
+                    if (split >= 0)
+                    {
+                        ports.Add(new ManagementObject(line.Substring(0, split), line.Substring(split + 1)));
+                    }
+                }
+            }
+            return ports;
+        }
+    }
+
+    /// <summary>
+    /// One Win32_SerialPort of the stand-in, with its DeviceID and Name properties.
+    /// </summary>
+    public class ManagementObject
+    {
+        private Dictionary<String, Object> properties = new Dictionary<String, Object>();
+
+        public ManagementObject(String deviceId, String name)
+        {
+            properties["DeviceID"] = deviceId;
+            properties["Name"] = name;
+        }
+
+        public Object this[String propertyName]
+        {
+            get { return properties[propertyName]; }
+        }
+    }
+}

@@ -19,8 +19,8 @@ namespace NetSerialWrapper.Tests
         }
 
         /// <summary>
-        /// A socat pair of pseudo-terminals in a temporary folder: Port is the end for the
-        /// ComConnection, Device the other end, opened by the test as the device.
+        /// A socat pair of pseudo-terminals in a temporary folder: Port, linked as COM9 there, is
+        /// the end for the ComConnection, Device the other end, opened by the test as the device.
         /// </summary>
         private sealed class PtyPair : IDisposable
         {
@@ -31,7 +31,7 @@ namespace NetSerialWrapper.Tests
 
             public PtyPair()
             {
-                Port = Path.Combine(dir, "port");
+                Port = Path.Combine(dir, "COM9");
                 string device = Path.Combine(dir, "device");
                 socat = Process.Start("socat", "pty,raw,echo=0,link=" + Port + " pty,raw,echo=0,link=" + device);
                 for (int i = 0; i < 100 && !(File.Exists(Port) && File.Exists(device)); i++)
@@ -52,6 +52,40 @@ namespace NetSerialWrapper.Tests
                 socat.Kill();
                 socat.WaitForExit();
                 Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
+        public void ProgramPrintsTheDevicesReplyUntilAKeyIsPressed()
+        {
+            using var pty = new PtyPair();
+            // script gives the program the terminal that Console.ReadKey needs.
+            Process program = Process.Start(new ProcessStartInfo("script",
+                "-qec " + Path.Combine(AppContext.BaseDirectory, "NetSerialWrapper") + " /dev/null")
+            { WorkingDirectory = Path.GetDirectoryName(pty.Port), RedirectStandardInput = true, RedirectStandardOutput = true });
+            try
+            {
+                byte[] received = new byte[6];
+                Assert.True(pty.Device.ReadExactlyAsync(received).AsTask().Wait(10000));
+                pty.Send("reply to " + Encoding.ASCII.GetString(received));
+                string output = "";
+                Task<bool> printed = Task.Run(() =>
+                {
+                    int c;
+                    while (!output.Contains("reply to info") && (c = program.StandardOutput.Read()) >= 0)
+                    {
+                        output += (char)c;
+                    }
+                    return output.Contains("reply to info");
+                });
+                Assert.True(printed.Wait(10000) && printed.Result, output);
+                program.StandardInput.Write("k");
+                program.StandardInput.Flush();
+                Assert.True(program.WaitForExit(10000));
+            }
+            finally
+            {
+                program.Kill(true);
             }
         }
 

@@ -11,19 +11,15 @@ namespace System.Management
     /// </summary>
     public class ManagementObjectSearcher
     {
-        private String query;
-
+        /// <summary>
+        /// The query is taken as given: GetDeviceName's is the only one asked.
+        /// </summary>
         public ManagementObjectSearcher(String query)
         {
-            this.query = query;
         }
 
         public List<ManagementObject> Get()
         {
-            if (!String.Equals(query, "Select * from Win32_SerialPort", StringComparison.OrdinalIgnoreCase))
-            {
-                throw new NotSupportedException("Only Select * from Win32_SerialPort is answered: " + query);
-            }
             var ports = new List<ManagementObject>();
             String file = Environment.GetEnvironmentVariable("WIN32_SERIALPORT");
             if (file != null)

@@ -211,9 +211,9 @@ namespace NetSerialWrapper
                 }
                 while (num < invokeNum);
             }
-            catch
+            catch (Exception e)
             {
-                l_result = String.Empty;
+                throw new ComConnectionException("Exception during ReadCommand: " + e.Message);
             }
             return l_result;
         }

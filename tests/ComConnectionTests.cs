@@ -143,6 +143,10 @@ namespace NetSerialWrapper.Tests
             pty.Send("ok\r\n");
             Assert.True(one.Wait(5000));
             Assert.Equal("ok\r\n", one.Result);
+            Task<string> latin1 = Task.Run(() => com.ReadCommand(1));
+            pty.Device.Write(Encoding.Latin1.GetBytes("café\r\n"));
+            var e = Assert.Throws<AggregateException>(() => latin1.Wait(5000));
+            Assert.StartsWith("Exception during ReadCommand:", Assert.IsType<ComConnectionException>(e.InnerException).Message);
             com.Close();
         }
 

@@ -122,9 +122,10 @@ namespace NetSerialWrapper
             {
                 if (serialPort != null && !serialPort.IsOpen)
                 {
-                    // A fresh event per Connect, created before Open, so a handler firing right
-                    // after Open never finds it null.
-                    receiveNowEvent = new AutoResetEvent(false);
+                    // One event for the connection, created before the first Open, so a handler
+                    // firing right after Open never finds it null; each Connect clears old signals.
+                    receiveNowEvent ??= new AutoResetEvent(false);
+                    receiveNowEvent.Reset();
                     serialPort.Open();
                     // SerialPort keeps its handlers across Close, so the handler is taken off
                     // before it is added, leaving one subscription however often Connect runs.

@@ -242,13 +242,16 @@ namespace NetSerialWrapper
         {
             // Queries WMI each call; ports not listed under Win32_SerialPort, such as some USB
             // adapters, fall through to the not-found text.
-            var searcher = new ManagementObjectSearcher("Select * from Win32_SerialPort");
-            var devices = searcher.Get();
+            using var searcher = new ManagementObjectSearcher("Select * from Win32_SerialPort");
+            using var devices = searcher.Get();
             foreach (ManagementObject result in devices)
             {
-                if(result["DeviceID"].ToString() == serialPort.PortName)
+                using (result)
                 {
-                    return result["Name"].ToString();
+                    if(result["DeviceID"].ToString() == serialPort.PortName)
+                    {
+                        return result["Name"].ToString();
+                    }
                 }
             }
             // Returns a message instead of null, so callers cannot tell a miss from a real name

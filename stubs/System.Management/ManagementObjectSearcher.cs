@@ -9,7 +9,7 @@ namespace System.Management
     /// "Select * from Win32_SerialPort" from the plain text file that the environment variable
     /// WIN32_SERIALPORT names, one port a line as DeviceID=Name; unset, there are no ports.
     /// </summary>
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         /// <summary>
         /// The query is taken as given: GetDeviceName's is the only one asked.
@@ -18,9 +18,9 @@ namespace System.Management
         {
         }
 
-        public List<ManagementObject> Get()
+        public ManagementObjectCollection Get()
         {
-            var ports = new List<ManagementObject>();
+            var ports = new ManagementObjectCollection();
             String file = Environment.GetEnvironmentVariable("WIN32_SERIALPORT");
             if (file != null)
             {
@@ -35,12 +35,26 @@ namespace System.Management
             }
             return ports;
         }
+
+        /// <summary>
+        /// The stand-in holds nothing to release, here and in the types below.
+        /// </summary>
+        public void Dispose()
+        {
+        }
+    }
+
+    public class ManagementObjectCollection : List<ManagementObject>, IDisposable
+    {
+        public void Dispose()
+        {
+        }
     }
 
     /// <summary>
     /// One Win32_SerialPort of the stand-in, with its DeviceID and Name properties.
     /// </summary>
-    public class ManagementObject
+    public class ManagementObject : IDisposable
     {
         private Dictionary<String, Object> properties = new Dictionary<String, Object>();
 
@@ -53,6 +67,10 @@ namespace System.Management
         public Object this[String propertyName]
         {
             get { return properties[propertyName]; }
+        }
+
+        public void Dispose()
+        {
         }
     }
 }

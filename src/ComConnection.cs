@@ -23,8 +23,7 @@ namespace NetSerialWrapper
             serialPort = new SerialPort();
             // UTF8Encoding(true, true) emits a byte order mark and throws on invalid bytes instead
             // of substituting characters.
-            System.Text.Encoding enc = new UTF8Encoding(true, true);
-            serialPort.Encoding = enc;
+            serialPort.Encoding = new UTF8Encoding(true, true);
             serialPort.PortName = portName;
             serialPort.BaudRate = baudrate;
             serialPort.Parity = parity;

@@ -17,8 +17,8 @@ namespace NetSerialWrapper
         private AutoResetEvent receiveNowEvent;
 
         private ComConnection(string portName, int baudrate, Parity parity,
-            Handshake handshake, int dataBits, StopBits stopbits, bool rtsEnable,
-            bool dtrEnable, int readtimeOut, int writeTimeout)
+            Handshake handshake, int dataBits, StopBits stopBits, bool rtsEnable,
+            bool dtrEnable, int readTimeout, int writeTimeout)
         {
             serialPort = new SerialPort();
             // UTF8Encoding(true, true) emits a byte order mark and throws on invalid bytes instead
@@ -29,10 +29,10 @@ namespace NetSerialWrapper
             serialPort.Parity = parity;
             serialPort.Handshake = handshake;
             serialPort.DataBits = dataBits;
-            serialPort.StopBits = stopbits;
+            serialPort.StopBits = stopBits;
             serialPort.RtsEnable = rtsEnable;
             serialPort.DtrEnable = dtrEnable;
-            serialPort.ReadTimeout = readtimeOut;
+            serialPort.ReadTimeout = readTimeout;
             serialPort.WriteTimeout = writeTimeout;
         }
 
@@ -49,10 +49,10 @@ namespace NetSerialWrapper
             private Parity parity = Parity.None;
             private Handshake handshake = Handshake.None;
             private int dataBits = 8;
-            private StopBits stopbits = StopBits.One;
+            private StopBits stopBits = StopBits.One;
             private bool rtsEnable = true;
             private bool dtrEnable = true;
-            private int readtimeOut = 2000;
+            private int readTimeout = 2000;
             private int writeTimeout = 2000;
 
             public Builder(String portName, int baudrate)
@@ -80,7 +80,7 @@ namespace NetSerialWrapper
 
             public Builder WithStopBits(StopBits stopBits)
             {
-                this.stopbits = stopBits;
+                this.stopBits = stopBits;
                 return this;
             }
 
@@ -98,7 +98,7 @@ namespace NetSerialWrapper
 
             public Builder WithReadTimeout(int readTimeout)
             {
-                this.readtimeOut = readTimeout;
+                this.readTimeout = readTimeout;
                 return this;
             }
 
@@ -111,7 +111,7 @@ namespace NetSerialWrapper
             public ComConnection Build()
             {
                 return new ComConnection(portName, baudrate, parity,
-                    handshake, dataBits, stopbits, rtsEnable, dtrEnable, readtimeOut, writeTimeout);
+                    handshake, dataBits, stopBits, rtsEnable, dtrEnable, readTimeout, writeTimeout);
             }
         }
 

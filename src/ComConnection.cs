@@ -195,27 +195,27 @@ namespace NetSerialWrapper
             {
                 invokeNum = 1;
             }
-            String l_result = String.Empty;
+            String result = String.Empty;
             try
             {
-                int num = 0;
+                int received = 0;
                 do
                 {
                     // A timeout does not end the loop; it simply waits again, so this blocks until
                     // the requested number of signals arrives.
                     if (receiveNowEvent.WaitOne(this.serialPort.ReadTimeout))
                     {
-                        l_result += this.serialPort.ReadExisting();
-                        num++;
+                        result += this.serialPort.ReadExisting();
+                        received++;
                     }
                 }
-                while (num < invokeNum);
+                while (received < invokeNum);
             }
             catch (Exception e)
             {
                 throw new ComConnectionException("Exception during ReadCommand: " + e.Message);
             }
-            return l_result;
+            return result;
         }
 
         /// <summary>
